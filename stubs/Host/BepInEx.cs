@@ -48,10 +48,7 @@ namespace BepInEx
         public static string ConfigPath { get; set; } = Path.Combine("BepInEx", "config");
     }
 
-    public class PluginInfo
-    {
-        public BaseUnityPlugin Instance { get; internal set; }
-    }
+    public class PluginInfo { }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
@@ -63,7 +60,7 @@ namespace BepInEx
             BepInPlugin info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             Logger = new ManualLogSource(info.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
-            Chainloader.PluginInfos[info.GUID] = new PluginInfo { Instance = this };
+            Chainloader.PluginInfos[info.GUID] = new PluginInfo();
         }
     }
 }

@@ -79,10 +79,8 @@ public class ZNet : MonoBehaviour
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() => instance = this;
+    private void Start() { }
 }
 
 public class HitData
@@ -144,7 +142,7 @@ public class Player : Character
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected override void OnDeath() => m_dead = true;
+    protected override void OnDeath() { }
 
     /// <summary>Back alive.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
