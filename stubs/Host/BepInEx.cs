@@ -96,7 +96,13 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        public ConfigFile(string configPath, bool saveOnInit) { ConfigFilePath = configPath; }
+        private Dictionary<string, string> _fileValues;
+
+        public ConfigFile(string configPath, bool saveOnInit)
+        {
+            ConfigFilePath = configPath;
+            _fileValues = Read();
+        }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -105,7 +111,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             ConfigEntry<T> entry = new ConfigEntry<T>(section, key, defaultValue, configDescription);
-            if (Read().TryGetValue(section + "." + key, out string text)) entry.SetSerializedValue(text);
+            if (_fileValues.TryGetValue(section + "." + key, out string text)) entry.SetSerializedValue(text);
             _entries.Add(entry);
             Save();
             return entry;
@@ -113,9 +119,9 @@ namespace BepInEx.Configuration
 
         public void Reload()
         {
-            Dictionary<string, string> values = Read();
+            _fileValues = Read();
             foreach (ConfigEntryBase entry in _entries)
-                if (values.TryGetValue(entry.Section + "." + entry.Key, out string text)) entry.SetSerializedValue(text);
+                if (_fileValues.TryGetValue(entry.Section + "." + entry.Key, out string text)) entry.SetSerializedValue(text);
         }
 
         public void Save()
