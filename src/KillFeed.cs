@@ -93,7 +93,7 @@ namespace SolvoNo.PvpKillFeed
 
     [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
     [BepInDependency(Jotunn.Main.ModGuid)]
-    [BepInDependency("org.bepinex.plugins.guilds", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(GuildColor.GuildsPluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         public const string PluginGUID = "com.solvono.pvpkillfeed";
