@@ -13,8 +13,8 @@ namespace SolvoNo.PvpKillFeed
         private const int MaxCache = 8;
 
         private static ZRoutedRpc _registeredRpc;
-        private static readonly Dictionary<long, float> _recentVictims = new Dictionary<long, float>(8);
-        private static readonly List<long> _stale = new List<long>(8);
+        private static readonly Dictionary<long, float> _recentVictims = new Dictionary<long, float>(MaxCache);
+        private static readonly List<long> _stale = new List<long>(MaxCache);
 
         public static void Broadcast(PvpKillEvent ev)
         {
