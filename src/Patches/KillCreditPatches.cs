@@ -39,8 +39,7 @@ namespace SolvoNo.PvpKillFeed.Patches
 
             if (!__state || HasConfirmedKiller || hit == null || __instance.GetHealth() > 0f) return;
 
-            Character attacker = hit.GetAttacker();
-            var player = attacker as Player;
+            var player = hit.GetAttacker() as Player;
             // Non-player attackers and self-damage never give credit.
             if (player == null || player == __instance) return;
 
