@@ -287,14 +287,14 @@ namespace SolvoNo.PvpKillFeed
             motion.pivot = pivot;
             motion.anchoredPosition = Vector2.zero;
 
-            HorizontalLayoutGroup h = motionObj.GetComponent<HorizontalLayoutGroup>();
-            h.childAlignment = TextAnchor.MiddleCenter;
-            h.childControlWidth = true;
-            h.childControlHeight = true;
-            h.childForceExpandWidth = false;
-            h.childForceExpandHeight = false;
-            h.spacing = 8f;
-            h.padding = new RectOffset(padX, padX, padY, padY);
+            HorizontalLayoutGroup motionLayout = motionObj.GetComponent<HorizontalLayoutGroup>();
+            motionLayout.childAlignment = TextAnchor.MiddleCenter;
+            motionLayout.childControlWidth = true;
+            motionLayout.childControlHeight = true;
+            motionLayout.childForceExpandWidth = false;
+            motionLayout.childForceExpandHeight = false;
+            motionLayout.spacing = 8f;
+            motionLayout.padding = new RectOffset(padX, padX, padY, padY);
 
             ContentSizeFitter motionFit = motionObj.GetComponent<ContentSizeFitter>();
             motionFit.horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
